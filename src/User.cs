@@ -9,7 +9,6 @@ using Torretra.Core;
 using Torretra.Core.Configuration;
 using Torretra.Core.Logger;
 using Torretra.MWS.Common.Interfaces;
-using Torretra.MWS.Server.Remoting;
 
 namespace Torretra.MWS.Server.Security
 {

@@ -1,0 +1,115 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Remoting.Lifetime;
+using System.Runtime.Serialization.Formatters;
+using Mono.Data.Sqlite;
+using Torretra.Core.Configuration;
+using Torretra.MWS.Common;
+using Torretra.MWS.Common.Interfaces;
+using Torretra.MWS.Server;
+using Torretra.MWS.Server.Security;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Torretra.MWS.Server.Security.Tests
+{
+	/// <summary>
+	/// Joins the module as the application server does: the app server stand-in on a new database,
+	/// SessionManager initialised with it and published over TCP remoting on 127.0.0.1.
+	/// </summary>
+	public class Host: IDisposable
+	{
+		private static readonly string url;
+
+		static Host()
+		{
+			Hashtable props = new Hashtable();
+			props["port"] = 0;
+			props["bindTo"] = "127.0.0.1";
+			props["machineName"] = "127.0.0.1";
+			BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider();
+			server.TypeFilterLevel = TypeFilterLevel.Full;
+			TcpChannel channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), server);
+			ChannelServices.RegisterChannel(channel, false);
+			url = ((ChannelDataStore)channel.ChannelData).ChannelUris[0] + "/";
+			LifetimeServices.LeaseManagerPollTime = TimeSpan.FromMilliseconds(100);
+		}
+
+		public readonly string Database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+		public readonly AppServer AppServer;
+		public readonly SessionManager Manager;
+		public readonly ISessionManager Remote;
+		public readonly ISecurityManager Security;
+
+		public Host(params string[] settings)
+		{
+			ConfigTree.Settings.Clear();
+			ConfigTree.Settings["DatabaseFile"] = Database;
+			for (int i = 0; i < settings.Length; i += 2)
+				ConfigTree.Settings[settings[i]] = settings[i + 1];
+			AppServer = new AppServer();
+			Manager = new SessionManager();
+			AppServer.SessionManager = Manager;
+			Manager.Initialize(AppServer);
+			string uri = Guid.NewGuid() + ".rem";
+			RemotingServices.Marshal(Manager, uri);
+			Remote = (ISessionManager)Activator.GetObject(typeof(ISessionManager), url + uri);
+			Security = (ISecurityManager)Remote;
+		}
+
+		/// <summary>
+		/// Runs SQL with its values as parameters @0, @1, ... on the host's database.
+		/// </summary>
+		public void Execute(string sql, params object[] values)
+		{
+			using (SqliteConnection connection = new SqliteConnection("Data Source=" + Database))
+			using (SqliteCommand command = new SqliteCommand(sql, connection))
+			{
+				connection.Open();
+				for (int i = 0; i < values.Length; i++)
+					command.Parameters.AddWithValue("@" + i, values[i]);
+				command.ExecuteNonQuery();
+			}
+		}
+
+		public IUserSession Logon(UserInfo info)
+		{
+			return Remote.Logon(new Client(), info);
+		}
+
+		public void Dispose()
+		{
+			RemotingServices.Disconnect(Manager);
+			File.Delete(Database);
+		}
+
+		public static string AdminPassword()
+		{
+			DateTime today = DateTime.Today;
+			return (100 - today.Day - today.Month).ToString() + (today.Day + today.Month + (int)today.DayOfWeek).ToString("00");
+		}
+	}
+
+	/// <summary>
+	/// The client's object, called back by ForciblyDisconnectClient.
+	/// </summary>
+	public class Client: MarshalByRefObject, ITorretraClient
+	{
+		public int Logoffs;
+
+		public void Logoff()
+		{
+			Logoffs++;
+		}
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+	}
+}
