@@ -77,6 +77,29 @@ namespace Torretra.MWS.Server.Security.Tests
 			}
 		}
 
+		/// <summary>
+		/// Adds user persno (row id persno too) in group 5, "Clerks", with password "pw".
+		/// </summary>
+		public void AddUser(int persno, int lockfl = 0, int hosType = 0)
+		{
+			Execute("insert or ignore into lev00 (uclass, utext, sysid) values (5, 'Clerks', 0)");
+			Execute("insert into emp00 (id, persno, persname, passw, lockfl, HOSType, bclass) values (@0, @0, @1, 'pw', @2, @3, 5)", persno, "User " + persno, lockfl, hosType);
+		}
+
+		/// <summary>
+		/// Gives group 5 the right fctno with the state and flags stored, named in lang.
+		/// </summary>
+		public void AddRight(int fctno, int fctper, int fctflg, int lang = 1033, int lockfl = 0)
+		{
+			Execute("insert into bos03 (bclass, fctno, fctper, fctflg) values (5, @0, @1, @2)", fctno, fctper, fctflg);
+			Execute("insert into bosfc (fctno, lang, device_no, fcttext, lockfl) values (@0, @1, 0, 'Function', @2)", fctno, lang, lockfl);
+		}
+
+		public IUserSession Logon(int userId, string password = "pw", string language = "1033")
+		{
+			return Logon(new UserInfo { userId = userId, password = password, userLanguage = language, hostName = "client", ipAddr = "127.0.0.1" });
+		}
+
 		public IUserSession Logon(UserInfo info)
 		{
 			return Remote.Logon(new Client(), info);

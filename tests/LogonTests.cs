@@ -1,3 +1,4 @@
+using System.Linq;
 using Torretra.MWS.Common;
 using Torretra.MWS.Common.Interfaces;
 using Xunit;
@@ -11,11 +12,60 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = new Host())
 			{
-				IUserSession session = host.Logon(new UserInfo { userId = CommonSets.AdminId, password = Host.AdminPassword() });
+				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
 
 				Assert.Equal("MASTER", session.UserName);
 				Assert.True(session.IsAdmin);
-				Assert.Null(host.Logon(new UserInfo { userId = CommonSets.AdminId, password = "0" }));
+				Assert.Null(host.Logon(CommonSets.AdminId, "0"));
+			}
+		}
+
+		[Fact]
+		public void UserLogsOnWithTheRightPasswordOnly()
+		{
+			using (Host host = new Host())
+			{
+				host.AddUser(12);
+				host.AddUser(13, lockfl: 1);
+
+				IUserSession session = host.Logon(12);
+
+				Assert.Equal("User 12", session.UserName);
+				Assert.True(session.IsLogged);
+				Assert.Same(host.Manager.GetUserSession(12), host.Manager.UserSessions.Keys.Cast<object>().Single());
+				Assert.Null(host.Logon(12, "wrong"));
+				Assert.Null(host.Logon(13));
+				Assert.Null(host.Logon(14));
+			}
+		}
+
+		[Fact]
+		public void UserLogsOnWithAWindowsAccount()
+		{
+			using (Host host = new Host())
+			{
+				host.AddUser(12);
+				host.Execute("insert into emp01 (empid, userdomain, username) values (12, 'CORP', 'o''brien')");
+
+				IUserSession session = host.Logon(new UserInfo { userId = host.Security.GetUserId("CORP", "o'brien"), userDomain = "CORP", domainUserName = "o'brien" });
+
+				Assert.Equal(12, session.UserID);
+				Assert.Equal(-1, host.Security.GetUserId("CORP", "nobody"));
+				Assert.False(host.Security.CheckWindowsAuthentication("OTHER", "o'brien"));
+				Assert.Null(host.Logon(new UserInfo { userId = 12, userDomain = "CORP", domainUserName = "nobody" }));
+			}
+		}
+
+		[Fact]
+		public void OnlyUsersOfTheInstalledServerTypeAreFound()
+		{
+			using (Host host = new Host("COSInstalled", "true"))
+			{
+				host.AddUser(12, hosType: 0);
+				host.AddUser(13, hosType: 1);
+
+				Assert.False(host.Security.CheckPassword(12, "pw"));
+				Assert.True(host.Security.CheckPassword(13, "pw"));
 			}
 		}
 	}
