@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization.Formatters;
+using System.Threading;
 using Mono.Data.Sqlite;
 using Torretra.Core.Configuration;
 using Torretra.MWS.Common;
@@ -37,6 +39,9 @@ namespace Torretra.MWS.Server.Security.Tests
 			TcpChannel channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), server);
 			ChannelServices.RegisterChannel(channel, false);
 			url = ((ChannelDataStore)channel.ChannelData).ChannelUris[0] + "/";
+			// Short leases, so that lost clients and released objects show within the tests.
+			LifetimeServices.LeaseTime = TimeSpan.FromSeconds(2);
+			LifetimeServices.RenewOnCallTime = TimeSpan.FromSeconds(2);
 			LifetimeServices.LeaseManagerPollTime = TimeSpan.FromMilliseconds(100);
 		}
 
@@ -45,9 +50,15 @@ namespace Torretra.MWS.Server.Security.Tests
 		public readonly SessionManager Manager;
 		public readonly ISessionManager Remote;
 		public readonly ISecurityManager Security;
+		/// <summary>
+		/// What the module logs while the host runs.
+		/// </summary>
+		public readonly StringWriter Log = new StringWriter();
+		private readonly TextWriter console = Console.Out;
 
 		public Host(params string[] settings)
 		{
+			Console.SetOut(Log);
 			ConfigTree.Settings.Clear();
 			ConfigTree.Settings["DatabaseFile"] = Database;
 			for (int i = 0; i < settings.Length; i += 2)
@@ -58,6 +69,7 @@ namespace Torretra.MWS.Server.Security.Tests
 			Manager.Initialize(AppServer);
 			string uri = Guid.NewGuid() + ".rem";
 			RemotingServices.Marshal(Manager, uri);
+			new ClientSponsor().Register(Manager);
 			Remote = (ISessionManager)Activator.GetObject(typeof(ISessionManager), url + uri);
 			Security = (ISecurityManager)Remote;
 		}
@@ -108,7 +120,19 @@ namespace Torretra.MWS.Server.Security.Tests
 		public void Dispose()
 		{
 			RemotingServices.Disconnect(Manager);
+			Console.SetOut(console);
 			File.Delete(Database);
+		}
+
+		/// <summary>
+		/// Waits up to ten seconds for the condition.
+		/// </summary>
+		public static bool WaitFor(Func<bool> condition)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
+				Thread.Sleep(50);
+			return condition();
 		}
 
 		public static string AdminPassword()

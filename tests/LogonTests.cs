@@ -1,6 +1,8 @@
 using System.Linq;
+using Torretra.Core.Services;
 using Torretra.MWS.Common;
 using Torretra.MWS.Common.Interfaces;
+using Torretra.MWS.Common.Services.Interfaces;
 using Xunit;
 
 namespace Torretra.MWS.Server.Security.Tests
@@ -53,6 +55,30 @@ namespace Torretra.MWS.Server.Security.Tests
 				Assert.Equal(-1, host.Security.GetUserId("CORP", "nobody"));
 				Assert.False(host.Security.CheckWindowsAuthentication("OTHER", "o'brien"));
 				Assert.Null(host.Logon(new UserInfo { userId = 12, userDomain = "CORP", domainUserName = "nobody" }));
+			}
+		}
+
+		[Fact]
+		public void SupportIDChecksThePasswordOfTheUnlockedUsersItKnows()
+		{
+			using (Host host = new Host("SupportIDUsers", "12=support;13=support"))
+			{
+				ServiceManager.Services.AddService(typeof(ISupportIDService), new SupportIDService());
+				try
+				{
+					host.AddUser(12);
+					host.AddUser(13, lockfl: 1);
+					host.AddUser(14);
+
+					Assert.NotNull(host.Logon(12, "support"));
+					Assert.Null(host.Logon(12, "pw"));
+					Assert.Null(host.Logon(13, "support"));
+					Assert.NotNull(host.Logon(14, "pw"));
+				}
+				finally
+				{
+					ServiceManager.Services.AddService(typeof(ISupportIDService), null);
+				}
 			}
 		}
 
