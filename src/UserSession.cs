@@ -651,7 +651,7 @@ namespace Torretra.MWS.Server.Security
 				catch(Exception e)
 				{
 					// A failing client sponsor (for example a dropped connection) is counted here.
-					// After more than exceptionMaxCount consecutive failures, 10 by default, the
+					// After exceptionMaxCount consecutive failures, 10 by default, the
 					// lifetime is forced to zero and all objects are released.
 					ProcessException(e);
 				}
@@ -731,7 +731,7 @@ namespace Torretra.MWS.Server.Security
 				bool noRemoteObjects = false;
 				lock(syncObj)
 				{
-					if (++exceptionCount > exceptionMaxCount)
+					if (++exceptionCount >= exceptionMaxCount)
 					{
 						leaseTime = TimeSpan.Zero;
 						noRemoteObjects = true;
