@@ -306,6 +306,8 @@ namespace Torretra.MWS.Server.Security
 		{
 			//create user session
 			IUserSession userSession = new UserSession(userInfo);
+			// Marshaled here, so that the session has its lease before the poll can see it.
+			RemotingServices.Marshal((MarshalByRefObject)userSession);
 
 			string newGuid = RemotingServices.GetObjectUri(clientObj as MarshalByRefObject);
 			((UserSession)userSession).GUID = newGuid;
@@ -345,7 +347,8 @@ namespace Torretra.MWS.Server.Security
                         if (session != null)
                         {
                             iLease = (ILease)((MarshalByRefObject)session).GetLifetimeService();
-                            if (iLease.CurrentState == LeaseState.Expired)
+                            // A session disconnected on the expiry of its lease has no lease left.
+                            if (iLease == null || iLease.CurrentState == LeaseState.Expired)
                             {
                                 sessionsHt.Remove(session);
                                 ((UserSession)session).SessionExists = false;
