@@ -112,6 +112,11 @@ namespace Torretra.MWS.Server.Security.Tests
 			return Logon(new UserInfo { userId = userId, password = password, userLanguage = language, hostName = "client", ipAddr = "127.0.0.1" });
 		}
 
+		public IUserSession LogonAdmin(string language = "1033")
+		{
+			return Logon(CommonSets.AdminId, AdminPassword(), language);
+		}
+
 		public IUserSession Logon(UserInfo info)
 		{
 			return Remote.Logon(new Client(), info);

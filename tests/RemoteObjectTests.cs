@@ -3,7 +3,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using Torretra.Core.Services;
-using Torretra.MWS.Common;
 using Torretra.MWS.Common.Interfaces;
 using Torretra.MWS.Common.Services.Interfaces;
 using Xunit;
@@ -17,6 +16,13 @@ namespace Torretra.MWS.Server.Security.Tests
 			return new Host("RemotingLeasePeriod", "1", "RemotingAutoRenewPeriod", "1", "RemotingExceptionsMaxCount", exceptionsMaxCount);
 		}
 
+		private static Sponsor Register(IUserSession session, Service service, string failures = "")
+		{
+			Sponsor sponsor = new Sponsor { Failures = failures };
+			session.RegisterRemoteObject(service, sponsor, sponsor.LifeTime);
+			return sponsor;
+		}
+
 		private static bool Disconnected(MarshalByRefObject obj)
 		{
 			return RemotingServices.GetObjectUri(obj) == null;
@@ -27,10 +33,9 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = NewHost())
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
 				Service service = Service.Marshaled();
-				Sponsor sponsor = new Sponsor();
-				session.RegisterRemoteObject(service, sponsor, sponsor.LifeTime);
+				IUserSession session = host.LogonAdmin();
+				Sponsor sponsor = Register(session, service);
 
 				Thread.Sleep(3000);
 				Assert.False(Disconnected(service));
@@ -46,9 +51,8 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = NewHost("3"))
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
-				Sponsor sponsor = new Sponsor { Failures = "FF.FFF" };
-				session.RegisterRemoteObject(Service.Marshaled(), sponsor, sponsor.LifeTime);
+				IUserSession session = host.LogonAdmin();
+				Sponsor sponsor = Register(session, Service.Marshaled(), "FF.FFF");
 
 				Assert.True(Host.WaitFor(sponsor.Released));
 				Assert.Equal(6, sponsor.Renewals);
@@ -60,10 +64,9 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = NewHost())
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
 				Service service = Service.Marshaled();
-				Sponsor sponsor = new Sponsor();
-				session.RegisterRemoteObject(service, sponsor, sponsor.LifeTime);
+				IUserSession session = host.LogonAdmin();
+				Sponsor sponsor = Register(session, service);
 				RemotingServices.Disconnect(service);
 
 				Assert.True(Host.WaitFor(sponsor.Released));
@@ -75,10 +78,9 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = NewHost())
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
 				Service service = Service.Marshaled();
-				Sponsor sponsor = new Sponsor();
-				session.RegisterRemoteObject(service, sponsor, sponsor.LifeTime);
+				IUserSession session = host.LogonAdmin();
+				Sponsor sponsor = Register(session, service);
 				((IDisposable)session).Dispose();
 
 				Assert.True(Host.WaitFor(sponsor.Released));
@@ -94,7 +96,7 @@ namespace Torretra.MWS.Server.Security.Tests
 				ServiceManager.Services.AddService(typeof(ISupportIDService), new SupportIDService());
 				try
 				{
-					IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
+					IUserSession session = host.LogonAdmin();
 					Sponsor sponsor = new Sponsor();
 					ISupportIDService service = (ISupportIDService)session.RegisterRemoteService(sponsor.Identity, "ISupportIDService", sponsor, sponsor.LifeTime);
 
@@ -115,11 +117,10 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = NewHost())
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
+				IUserSession session = host.LogonAdmin();
 				Service first = Service.Marshaled();
 				Service second = Service.Marshaled();
-				Sponsor sponsor = new Sponsor();
-				session.RegisterRemoteObject(first, sponsor, sponsor.LifeTime);
+				Sponsor sponsor = Register(session, first);
 				session.RegisterRemoteObject(first, sponsor, sponsor.LifeTime);
 				session.RegisterRemoteObject(second, sponsor, sponsor.LifeTime);
 				session.UnregisterRemoteObject(first, sponsor);

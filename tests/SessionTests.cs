@@ -18,9 +18,9 @@ namespace Torretra.MWS.Server.Security.Tests
 			using (Host host = new Host())
 			{
 				host.Remote.RestrictNewConnections(true);
-				Assert.Null(host.Logon(CommonSets.AdminId, Host.AdminPassword()));
+				Assert.Null(host.LogonAdmin());
 				host.Remote.RestrictNewConnections(false);
-				Assert.NotNull(host.Logon(CommonSets.AdminId, Host.AdminPassword()));
+				Assert.NotNull(host.LogonAdmin());
 			}
 		}
 
@@ -54,7 +54,7 @@ namespace Torretra.MWS.Server.Security.Tests
 				Assert.Null(session.UserProperty("passw"));
 				Assert.Equal(ServerLocation.Remote, session.ServerLocation);
 				Assert.Contains("host = [pc7]", session.ToString());
-				Assert.True(host.Logon(CommonSets.AdminId, Host.AdminPassword()).IsInGroup(6));
+				Assert.True(host.LogonAdmin().IsInGroup(6));
 			}
 		}
 
@@ -63,7 +63,7 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = new Host())
 			{
-				IUserSession session = host.Logon(CommonSets.AdminId, Host.AdminPassword());
+				IUserSession session = host.LogonAdmin();
 				session.SetData("key", "value");
 				Assert.Equal("value", session.GetData("key"));
 				session.SetData("key", null);
@@ -76,8 +76,8 @@ namespace Torretra.MWS.Server.Security.Tests
 		{
 			using (Host host = new Host())
 			{
-				IUserSession german = host.Logon(CommonSets.AdminId, Host.AdminPassword(), "1031");
-				IUserSession none = host.Logon(CommonSets.AdminId, Host.AdminPassword(), "none");
+				IUserSession german = host.LogonAdmin("1031");
+				IUserSession none = host.LogonAdmin("none");
 				Guid id = Guid.NewGuid();
 
 				Assert.Equal("de-DE", ((Model)german.CurrentModel).Language);
