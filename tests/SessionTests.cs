@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.Remoting;
-using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Messaging;
-using System.Threading;
 using Torretra.MWS.Common;
 using Torretra.MWS.Common.Interfaces;
 using Xunit;
