@@ -446,15 +446,18 @@ namespace Torretra.MWS.Server.Security
 			IDictionaryEnumerator			idict=null;
 			IUserSession					session = null;
 
-			idict = this.sessionsHt.GetEnumerator();
-			while(idict.MoveNext())
+			lock(sessionsHt.SyncRoot)
 			{
-				session = idict.Key as IUserSession;
-                if (session != null)
-                {
-                    if (session.UserID == userId)
-                        return session;
-                }
+				idict = this.sessionsHt.GetEnumerator();
+				while(idict.MoveNext())
+				{
+					session = idict.Key as IUserSession;
+                    if (session != null)
+                    {
+                        if (session.UserID == userId)
+                            return session;
+                    }
+				}
 			}
 			return null;
 		}
@@ -464,14 +467,17 @@ namespace Torretra.MWS.Server.Security
 			IDictionaryEnumerator			idict=null;
 			IUserSession					session = null;
 
-			idict = this.sessionsHt.GetEnumerator();
-			while(idict.MoveNext())
+			lock(sessionsHt.SyncRoot)
 			{
-				session = idict.Key as IUserSession;
-				if (session != null)
+				idict = this.sessionsHt.GetEnumerator();
+				while(idict.MoveNext())
 				{
-					if (session.GUID == guid)
-						return session;
+					session = idict.Key as IUserSession;
+					if (session != null)
+					{
+						if (session.GUID == guid)
+							return session;
+					}
 				}
 			}
 			return null;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
+using System.Threading;
 using Torretra.MWS.Common;
 using Torretra.MWS.Common.Interfaces;
 using Xunit;
@@ -53,6 +54,35 @@ namespace Torretra.MWS.Server.Security.Tests
 				Assert.Equal(ServerLocation.Remote, session.ServerLocation);
 				Assert.Contains("host = [pc7]", session.ToString());
 				Assert.True(host.LogonAdmin().IsInGroup(6));
+			}
+		}
+
+		[Fact]
+		public void SessionsAreLookedUpWhileOthersLogOn()
+		{
+			using (Host host = new Host())
+			{
+				Exception error = null;
+				Thread logons = new Thread(() =>
+				{
+					for (int i = 0; i < 500; i++)
+						host.Manager.Logon(new Client(), new UserInfo { userId = CommonSets.AdminId, password = Host.AdminPassword() });
+				});
+				logons.Start();
+				while (logons.IsAlive && error == null)
+				{
+					try
+					{
+						host.Manager.GetUserSession(12);
+					}
+					catch (Exception e)
+					{
+						error = e;
+					}
+				}
+				logons.Join();
+
+				Assert.Null(error);
 			}
 		}
 
