@@ -687,13 +687,12 @@ namespace Torretra.MWS.Server.Security
 										if (lease != null)
 										{
 											// An object whose lease has already expired cannot be
-											// renewed. The local lifetime is set to zero so that
-											// this object and every later one in the same pass get
-											// unregistered.
+											// renewed, so it alone is unregistered; the others in
+											// the same pass are still renewed.
 											if (lease.CurrentState != LeaseState.Expired)
 												lease.Renew(leaseTime);
 											else
-                                                leaseTime = TimeSpan.Zero;
+                                                session.UnregisterRemoteObject(identity, mbr, this.realSponsor);
 										}
 									}
 									if (leaseTime == TimeSpan.Zero)
