@@ -313,13 +313,15 @@ namespace Torretra.MWS.Server.Security
 								registeredSponsors[identity] = sponsor;
 							}
 							objSponsors[identity] = sponsor;
+							// Added under the lock, so the sponsor cannot stop between the lookup and
+							// the addition.
+							sponsor.RegisterObject(mbr);
 						}
 					}
-					// Sponsor calls and the session-manager call happen outside the lock, so no
-					// remoting call is made while it is held.
+					// The lease and session-manager calls happen outside the lock, so no remoting
+					// call is made while it is held.
 					if (sponsor != null)
 					{
-						sponsor.RegisterObject(mbr);
 						lease.Register(sponsor);
 					
 						// Let the session map save this connection
@@ -704,6 +706,7 @@ namespace Torretra.MWS.Server.Security
 						// When the last object is gone, the lifetime goes to zero so no timer
 						// re-arms, and the session forgets this sponsor. A later registration with
 						// the same identity then creates a new sponsor.
+						lock(session.syncRegisteredObjects)
 						lock(this.syncObjRemote)
 						{
 							if (this.remoteObjects.Count <= 0)
@@ -766,6 +769,7 @@ namespace Torretra.MWS.Server.Security
 						catch{}
 					}
 				}
+				lock(session.syncRegisteredObjects)
 				lock(syncObjRemote)
 				{
 					if (remoteObjects.Count <= 0)
