@@ -298,9 +298,9 @@ namespace Torretra.MWS.Server.Security
 		/// </summary>
 		public object Property(string propertyName)
 		{
-			// Returns null for unknown column names instead of throwing; for the admin UserRow is
-			// null.
-			return (UserRow.Table.Columns.Contains(propertyName))? UserRow[propertyName] : null;
+			// Returns null for unknown column names, and for the admin, who has no user row,
+			// instead of throwing.
+			return (UserRow != null && UserRow.Table.Columns.Contains(propertyName))? UserRow[propertyName] : null;
 		} 
 
 		#endregion

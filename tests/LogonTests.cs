@@ -18,6 +18,7 @@ namespace Torretra.MWS.Server.Security.Tests
 
 				Assert.Equal("MASTER", session.UserName);
 				Assert.True(session.IsAdmin);
+				Assert.Null(session.UserProperty("persname"));
 				Assert.Null(host.Logon(CommonSets.AdminId, "0"));
 			}
 		}
