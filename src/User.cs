@@ -309,7 +309,7 @@ namespace Torretra.MWS.Server.Security
 
 		public int UserID { get { return userId; } }
 
-		public string UserName { get { return (string)UserRow["persname"];} }
+		public string UserName { get { return IsAdmin ? "MASTER" : (string)UserRow["persname"];} }
 
 		public bool IsAdmin { get { return UserID == CommonSets.AdminId; }}
 

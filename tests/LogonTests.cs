@@ -19,6 +19,7 @@ namespace Torretra.MWS.Server.Security.Tests
 				Assert.Equal("MASTER", session.UserName);
 				Assert.True(session.IsAdmin);
 				Assert.Null(session.UserProperty("persname"));
+				Assert.Equal("MASTER", ((UserSession)host.Manager.GetUserSession(CommonSets.AdminId)).CurrentUser.UserName);
 				Assert.Null(host.Logon(CommonSets.AdminId, "0"));
 			}
 		}
