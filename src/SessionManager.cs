@@ -426,7 +426,14 @@ namespace Torretra.MWS.Server.Security
                         {
                             if (session.UserID == userId)
                             {
-                                ((ITorretraClient)idict.Value).Logoff();
+                                try
+                                {
+                                    ((ITorretraClient)idict.Value).Logoff();
+                                }
+                                catch
+                                {
+                                    //an unreachable client is disconnected all the same.
+                                }
                                 sessionsHt.Remove(session);
                                 ((UserSession)session).SessionExists = false;
                                 idict = sessionsHt.GetEnumerator();
