@@ -35,7 +35,7 @@ namespace Torretra.MWS.Server.Security
 		/// </summary>
 		internal UserSession(UserInfo userInfo)
 		{
-			SessionManager.Log.LogMsg(this, $"{nameof(Torretra)}.{nameof(MWS)}.{nameof(Server)}.{nameof(Security)}.{nameof(UserSession)} constructor");
+			SessionManager.Log.LogMsg(this, "Torretra.MWS.Server.Security.UserSession constructor");
 			userId = userInfo.userId;
 			hostName = userInfo.hostName;
 			ipAddr = userInfo.ipAddr;
