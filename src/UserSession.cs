@@ -505,9 +505,6 @@ namespace Torretra.MWS.Server.Security
 
 		public override string ToString()
 		{
-			// Lease period multiplier: with a lifetime of 60 s and the default factor 3, the
-			// client sponsor is first asked to renew after 180 s. A RemotingLeasePeriod setting
-			// above zero replaces the factor.
 			return string.Format("User session info: Id = {0}, host = [{1}], IP-address = {2}, language = {3}, location = {4}",
 				userId, hostName, ipAddr, userLanguage, serverLocation);
 		}
@@ -521,6 +518,9 @@ namespace Torretra.MWS.Server.Security
 		private class TorretraServerSponsor : MarshalByRefObject, ITorretraSponsor, ISponsor
 		{
 			private Timer		leaseTimer, renewTimer;
+			// Lease period multiplier: with a lifetime of 60 s and the default factor 3, the
+			// client sponsor is first asked to renew after 180 s. A RemotingLeasePeriod setting
+			// above zero replaces the factor.
 			private int			timerPeriodLease = 3;
 			private TimeSpan	renewTime = TimeSpan.FromSeconds(30);
 
