@@ -135,13 +135,13 @@ namespace Torretra.MWS.Server.Security
 
 		internal User(int userId, string userLanguage)
 		{
-            int DataBaseSecurityRefreshPeriod;
+            int period;
             object val = ConfigTree.AppSetting("SecurityRefreshPeriod");
             // The configured refresh period replaces the 120 second default only when it parses to
             // a positive integer.
-            if (val != null && int.TryParse(val.ToString(), out DataBaseSecurityRefreshPeriod) && DataBaseSecurityRefreshPeriod > 0)
+            if (val != null && int.TryParse(val.ToString(), out period) && period > 0)
             {
-                securityRefreshPeriod = DataBaseSecurityRefreshPeriod;
+                securityRefreshPeriod = period;
             }
             this.userId = userId;
 			this.userLanguage = userLanguage;
