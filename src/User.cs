@@ -252,7 +252,7 @@ namespace Torretra.MWS.Server.Security
 		public UserRightState GetRightState(string right, out UserRightFlags flags)
 		{
 			flags = UserRightFlags.None;
-			UserRightState right1 = UserRightState.Denied;
+			UserRightState state = UserRightState.Denied;
 			// The admin gets full rights without any database lookup and has no user or level row.
 			if(IsAdmin)
 			{
@@ -270,27 +270,25 @@ namespace Torretra.MWS.Server.Security
 					
 					// Only the low four bits pick the state; for example a stored 0x13 gives 3,
 					// and any value that is not a defined UserRightState leaves the result Denied.
-					int permVal1 = (permVal & 0xF);					
+					int stateVal = (permVal & 0xF);					
 					// Only the low two bits become flags; without the HOS column the query returns
 					// 0, so flags stay None.
-					int flagsVal1 = (flagsVal & 0x3); 
-
-					flags = (UserRightFlags)flagsVal1;
+					flags = (UserRightFlags)(flagsVal & 0x3);
 				
-					if(Enum.IsDefined(typeof(UserRightState), permVal1))
+					if(Enum.IsDefined(typeof(UserRightState), stateVal))
                     {
-						right1 = (UserRightState)permVal1;						
+						state = (UserRightState)stateVal;						
                     }
 				}
 				catch(Exception ex)
 				{
 					Log.LogException(this, ex, true);
 					flags = UserRightFlags.None;
-					right1 = UserRightState.Denied;
+					state = UserRightState.Denied;
 				}
 			}
 			
-			return right1;
+			return state;
 		}
 
 		/// <summary>
