@@ -109,22 +109,17 @@ namespace Torretra.MWS.Server.Security
         {
             // With COS installed only HOSType 1 users are matched, otherwise types 0 and 1; the
             // same rule applies to every user query here.
-            object o = SessionManager.DataManager.GetScalarValue(string.Format(WA_USER_SQL, ToSqlText(userdomain), ToSqlText(username), (SessionManager.AppServer.COSInstalled ? "1" : "0,1")));
-			
-			return o;
+            return SessionManager.DataManager.GetScalarValue(string.Format(WA_USER_SQL, ToSqlText(userdomain), ToSqlText(username), (SessionManager.AppServer.COSInstalled ? "1" : "0,1")));
 		}
 
 		internal static DataTable GetUserTable(int userId)
         {
-			DataTable res = SessionManager.DataManager.GetDataTable(USERS_TABLE, string.Format(USER_SQL, userId, (SessionManager.AppServer.COSInstalled ? "1" : "0,1"))) as DataTable;
-				
-			return res;
+			return SessionManager.DataManager.GetDataTable(USERS_TABLE, string.Format(USER_SQL, userId, (SessionManager.AppServer.COSInstalled ? "1" : "0,1"))) as DataTable;
 		}
 
 		internal static DataTable GetLevelTable(int userId)
         {
-			DataTable res = SessionManager.DataManager.GetDataTable(LEVELS_TABLE, string.Format(LEVEL_SQL, userId, (SessionManager.AppServer.COSInstalled ? "1" : "0,1"))) as DataTable;			
-			return res;
+			return SessionManager.DataManager.GetDataTable(LEVELS_TABLE, string.Format(LEVEL_SQL, userId, (SessionManager.AppServer.COSInstalled ? "1" : "0,1"))) as DataTable;
 		}
 		internal User(IUserSession session) : this(session.UserID, session.UserLanguage) {}
 
@@ -228,8 +223,7 @@ namespace Torretra.MWS.Server.Security
                 obj = SessionManager.DataManager.GetScalarValue(string.Format(FUNC_SQL, FUNCS_TABLE, ToSqlNumber(this.userLanguage), ToSqlNumber(right)));
                 if (obj != null)
                 {
-                    int tmp = int.Parse(obj.ToString());
-                    ret = tmp > 0;
+                    ret = int.Parse(obj.ToString()) > 0;
                 }
                 else
                 {
