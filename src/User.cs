@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using System.Web;
 using System.Data;
-using System.Security.Policy;
 using Torretra.MWS.Common;
 using Torretra.Core;
 using Torretra.Core.Configuration;
