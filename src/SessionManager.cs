@@ -305,12 +305,12 @@ namespace Torretra.MWS.Server.Security
 		private IUserSession SetUserSession(ITorretraClient clientObj, UserInfo userInfo)
 		{
 			//create user session
-			IUserSession userSession = new UserSession(userInfo);
+			UserSession userSession = new UserSession(userInfo);
 			// Marshaled here, so that the session has its lease before the poll can see it.
-			RemotingServices.Marshal((MarshalByRefObject)userSession);
+			RemotingServices.Marshal(userSession);
 
 			string newGuid = RemotingServices.GetObjectUri(clientObj as MarshalByRefObject);
-			((UserSession)userSession).GUID = newGuid;
+			userSession.GUID = newGuid;
 
 			CallContext.SetData(CallContextGUID, newGuid);
 
@@ -318,7 +318,7 @@ namespace Torretra.MWS.Server.Security
 			lock(sessionsHt.SyncRoot)
 			{
 				this.sessionsHt.Add(userSession, clientObj);
-				((UserSession)userSession).SessionExists = true;
+				userSession.SessionExists = true;
 			}
 
 			Log.Notify(this,NotifyEventId.UserLogIn,
