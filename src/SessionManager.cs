@@ -583,12 +583,6 @@ namespace Torretra.MWS.Server.Security
 			{
 				try
 				{
-					string uri = string.Empty;
-					if (null != obj)
-					{
-						string objectType = obj.GetType().FullName;
-					}
-					
 					if (null != objectsHt && null != obj)
 					{
 						IUserSession session = null;
@@ -611,54 +605,10 @@ namespace Torretra.MWS.Server.Security
 
 			public void MarshaledObject(object obj, System.Runtime.Remoting.ObjRef or)
 			{
-				try
-				{
-					string uri = string.Empty;
-					if (null != or)
-					{
-						uri = or.URI;
-					}
-
-					string objectType = string.Empty;
-					if (null != or && null != or.TypeInfo)
-					{
-						objectType = or.TypeInfo.TypeName;
-					}
-					else if (null != obj)
-					{
-						objectType = obj.GetType().FullName;
-					}
-				}
-				catch (Exception exc)
-				{
-					Log.LogException(this, exc, true);
-				}
 			}
 
 			public void UnmarshaledObject(object obj, System.Runtime.Remoting.ObjRef or)
 			{
-				try
-				{
-					string uri = string.Empty;
-					if (null != or)
-					{
-						uri = or.URI;
-					}
-
-					string objectType = string.Empty;
-					if (null != or && null != or.TypeInfo)
-					{
-						objectType = or.TypeInfo.TypeName;
-					}
-					else if (null != obj)
-					{
-						objectType = obj.GetType().FullName;
-					}
-				}
-				catch (Exception exc)
-				{
-					Log.LogException(this, exc, true);
-				}
 			}
         }
         #endregion
