@@ -607,7 +607,7 @@ namespace Torretra.MWS.Server.Security
 				{
 					TimeSpan ts = LifeTime;
 					if (ts != TimeSpan.Zero)
-						leaseTimer.Change((long)(ts.TotalMilliseconds * timerPeriodLease), -1);  // execute only once: -1
+						leaseTimer.Change((long)(ts.TotalMilliseconds * timerPeriodLease), Timeout.Infinite);  // execute only once
 				}
 				catch(Exception e)
 				{
@@ -620,7 +620,7 @@ namespace Torretra.MWS.Server.Security
 				{
 					TimeSpan ts = LifeTime;
 					if (ts != TimeSpan.Zero)
-						renewTimer.Change((long)renewTime.TotalMilliseconds, -1);  // execute only once: -1
+						renewTimer.Change((long)renewTime.TotalMilliseconds, Timeout.Infinite);  // execute only once
 				}
 				catch(Exception e)
 				{
