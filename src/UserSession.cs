@@ -568,10 +568,8 @@ namespace Torretra.MWS.Server.Security
 				leaseTime = initialLifetime;
 				this.identity = identity;
 
-				TimerCallback callBackLease = LeaseTimeAnalyzer;
-				leaseTimer = new Timer(callBackLease, null, Timeout.Infinite, Timeout.Infinite);
-				TimerCallback callBackRenew = RenewTimeAnalyzer;			
-				renewTimer = new Timer(callBackRenew, null, Timeout.Infinite, Timeout.Infinite);
+				leaseTimer = new Timer(LeaseTimeAnalyzer, null, Timeout.Infinite, Timeout.Infinite);
+				renewTimer = new Timer(RenewTimeAnalyzer, null, Timeout.Infinite, Timeout.Infinite);
 
 				SetTimerLease();
 				SetTimerRenew();
